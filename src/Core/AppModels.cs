@@ -33,6 +33,24 @@ public sealed class CloudSettingsDto
     [JsonPropertyName("excludedApps")] public List<string> ExcludedApps { get; set; } = new();
 }
 
+public sealed class CloudUserDto
+{
+    [JsonPropertyName("userId")] public string UserId { get; set; } = string.Empty;
+    [JsonPropertyName("email")] public string Email { get; set; } = string.Empty;
+    [JsonPropertyName("displayName")] public string DisplayName { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Answer of the gateway to /auth/google and /sync. Profiles may be absent or empty.
+/// </summary>
+public sealed class CloudSyncResponseDto
+{
+    [JsonPropertyName("ok")] public bool Ok { get; set; }
+    [JsonPropertyName("token")] public string? Token { get; set; }
+    [JsonPropertyName("user")] public CloudUserDto? User { get; set; }
+    [JsonPropertyName("profiles")] public List<VlessProfile>? Profiles { get; set; }
+}
+
 public sealed class LocalPersistentState
 {
     [JsonPropertyName("token")] public string Token { get; set; } = string.Empty;
