@@ -482,7 +482,7 @@ namespace ZalveVik.Core
         /// Запрос выходного IP+страны строго через локальный HTTP-прокси Xray (никогда не через bypass/direct).
         /// Приоритет: 1.1.1.1/cdn-cgi/trace → ipinfo.io → ipwho.is → простые endpoints.
         /// </summary>
-        public async Task ResolveExitIpThroughTunnelAsync(int httpProxyPort, CancellationToken ct)
+        public async Task ResolveExitIpThroughTunnelAsync(int httpProxyPort, CancellationToken ct = default)
         {
             // If another lookup already holds the flag, this call returns at once instead of
             // waiting for it.
