@@ -763,7 +763,7 @@ namespace ZalveVik.Core
             }
         }
 
-        private static bool IsVirtualAdapter(NetworkInterface nic)
+        internal static bool IsVirtualAdapter(NetworkInterface nic)
         {
             if (nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel)
                 return true;
