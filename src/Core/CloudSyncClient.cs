@@ -18,7 +18,7 @@ namespace ZalveVik.Core
     /// </summary>
     public sealed class CloudSyncClient
     {
-        private const string GatewayBaseUrl = "https://gateway.vpncloud.example/api/v1/vpn";
+        private static string GatewayBaseUrl => Environment.GetEnvironmentVariable("ZALVEVIK_GATEWAY_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://gateway.vpncloud.example/api/v1/vpn";
         private readonly HttpClient _http;
         private readonly string _stateFilePath;
 
