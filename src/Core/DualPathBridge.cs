@@ -205,10 +205,15 @@ namespace ZalveVik.Core
             lock (_targetLock)
             {
                 var before = GetActiveEndpoint();
-                _candidates = primary.Concat(backup.Where(b => !primary.Contains(b))).ToList();
-                _primaryCount = primary.Count;
-                _activeIndex = 0;
-                _port = port;
+                var candidates = primary.Concat(backup.Where(b => !primary.Contains(b))).ToList();
+                // Тот же сервер (горячий перезапуск после переключения на резерв) — релей не меняется
+                if (port != _port || !candidates.SequenceEqual(_candidates))
+                {
+                    _candidates = candidates;
+                    _primaryCount = primary.Count;
+                    _activeIndex = 0;
+                    _port = port;
+                }
                 var after = GetActiveEndpoint();
                 changed = before != null && !Equals(before, after);
             }

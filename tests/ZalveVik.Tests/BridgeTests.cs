@@ -131,6 +131,8 @@ public class BridgeTests
 
         using (await RoundTripAsync(bridge.ListenPort, 10)) { }
         bridge.SwitchToBackupRelay();
+        // The hot restart that follows heal step 3 retargets to the same server and keeps the backup
+        bridge.UpdateTargetRelay("127.0.0.1", "127.0.0.2", primary.Port, await bridge.ResolveAndPrimeHostAsync("127.0.0.1"));
         Assert.Equal($"127.0.0.2:{primary.Port}", bridge.ActiveRelayEndpoint);
         using (await RoundTripAsync(bridge.ListenPort, 10)) { }
         Assert.Equal((1, 1), (primary.DataConnections, backup.DataConnections));
