@@ -139,6 +139,31 @@ public class BridgeTests
     }
 
     [Fact]
+    public async Task DeadPooledSocketMakesTheBridgeFlushItsPool()
+    {
+        // A relay that hangs up on every connection: the pre-warmed sockets die in the pool
+        var hangUp = new TcpListener(IPAddress.Loopback, 0);
+        hangUp.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                try { (await hangUp.AcceptSocketAsync()).Close(); } catch { return; }
+            }
+        });
+        using var bridge = new DualPathBridge();
+        await bridge.StartAsync("127.0.0.1", "", ((IPEndPoint)hangUp.LocalEndpoint).Port);
+        await WaitForAsync(() => bridge.GetSnapshots().Item1.PreWarmedSockets + bridge.GetSnapshots().Item2.PreWarmedSockets > 0);
+        await Task.Delay(200);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, bridge.ListenPort);
+        await WaitForAsync(() => bridge.SmartFlushCount > 0);
+        Assert.Equal(1, bridge.SmartFlushCount);
+        hangUp.Stop();
+    }
+
+    [Fact]
     public async Task ProbeGivesOnlineChannelsAnRtt()
     {
         using var echo = new LoopbackEcho();

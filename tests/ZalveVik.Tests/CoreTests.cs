@@ -157,4 +157,14 @@ public class CoreTests
         Assert.False(xray.IsRunning);
         Assert.Contains(logs, l => l.StartsWith("[Xray] ") && l.Contains("no effective fields"));
     }
+
+    [Fact]
+    public void DiagnosticLineLandsInTheLogBesideTheState()
+    {
+        string line = "[Test] строка " + Guid.NewGuid().ToString("N");
+        XrayProcessManager.AppendDiagnosticLogLine(line);
+        string log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(ConfigPath)!, "diagnostic.log"));
+        Assert.Contains(line, log);
+        Assert.Equal(Path.GetDirectoryName(CloudSyncClient.GetStateFilePath()), Path.GetDirectoryName(ConfigPath));
+    }
 }
