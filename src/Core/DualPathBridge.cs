@@ -342,7 +342,7 @@ namespace ZalveVik.Core
                 _activeKind = other.Kind;
                 Interlocked.Increment(ref _handoverCount);
                 DrainPool(active);
-                Log($"[DPB] Handover: канал {active.AdapterName} не отвечает — трафик переведён на {other.AdapterName}.");
+                Log($"[DPB] Handover: канал {active.Kind} не отвечает — трафик переведён на {other.Kind} ({other.AdapterName}).");
             }
         }
 
