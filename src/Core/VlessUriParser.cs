@@ -19,7 +19,7 @@ public static class VlessUriParser
     /// <summary>
     /// Страны быстрых фильтров (чипы NL DE FI US GB TR KZ).
     /// </summary>
-    public static readonly CountryPattern[] CountryPatterns =
+    internal static readonly CountryPattern[] CountryPatterns =
     {
         new("NL", "Нидерланды", "🇳🇱", new[] { "netherlands", "holland", "amsterdam", "нидерланды", "голландия", "амстердам" }, new[] { "NL", "NLD" }),
         new("DE", "Германия", "🇩🇪", new[] { "germany", "deutschland", "frankfurt", "berlin", "германия", "франкфурт", "берлин" }, new[] { "DE", "DEU", "GER" }),
@@ -318,7 +318,7 @@ public static class VlessUriParser
     /// <summary>
     /// Текст относится к стране: флаг, подпись или ключевое слово внутри, либо код как отдельный токен.
     /// </summary>
-    public static bool MatchesCountryPattern(string? text, CountryPattern country)
+    internal static bool MatchesCountryPattern(string? text, CountryPattern country)
     {
         string t = text ?? string.Empty;
         if (t.Length == 0)
