@@ -84,7 +84,7 @@ namespace ZalveVik.Core
         private int _smartFlushCount;
 
         public event Action<string>? OnBridgeLog;
-        /// <summary>Raised once for each relay IP the bridge has not seen before.</summary>
+        /// <summary>Raised once per session (StartAsync) for each relay IP the bridge resolves.</summary>
         public event Action<string>? OnDynamicRelayIpResolved;
 
         /// <summary>Both links carry connections at once, split by weight.</summary>
@@ -116,6 +116,8 @@ namespace ZalveVik.Core
         public async Task StartAsync(string address, string backupAddress, int port)
         {
             Stop();
+            // Маршруты к релеям удаляются при каждом отключении — новая сессия объявляет IP заново
+            _announcedIps.Clear();
             Interlocked.Exchange(ref _totalRx, 0);
             Interlocked.Exchange(ref _totalTx, 0);
             foreach (var ch in _channels)
@@ -132,6 +134,8 @@ namespace ZalveVik.Core
                 await ResolveAndPrimeHostAsync(backupAddress).ConfigureAwait(false);
 
             UpdateTargetRelay(address, backupAddress, port, primaryIps);
+            // Новая сессия начинает с основного релея, даже если прошлая ушла на резерв
+            lock (_targetLock) _activeIndex = 0;
             RefreshPhysicalAdapters();
             _activeKind = _channels[0].IsOnline ? PhysicalChannelKind.WiFi : PhysicalChannelKind.Secondary;
 
@@ -342,6 +346,8 @@ namespace ZalveVik.Core
                 _activeKind = other.Kind;
                 Interlocked.Increment(ref _handoverCount);
                 DrainPool(active);
+                // Живые соединения мёртвого канала закрываются через RST — ядро переподключится по новому
+                CloseLiveSockets(c => ReferenceEquals(c.Channel, active));
                 Log($"[DPB] Handover: канал {active.Kind} не отвечает — трафик переведён на {other.Kind} ({other.AdapterName}).");
             }
         }
@@ -357,6 +363,8 @@ namespace ZalveVik.Core
             try { _listener?.Stop(); } catch { }
             _listener = null;
             CloseAllSockets();
+            foreach (var ch in _channels)
+                ch.SpeedMbps = 0;
         }
 
         public void Dispose()
@@ -375,9 +383,14 @@ namespace ZalveVik.Core
                 {
                     client = await listener.AcceptSocketAsync(ct).ConfigureAwait(false);
                 }
-                catch
+                catch (Exception ex) when (ct.IsCancellationRequested || ex is ObjectDisposedException or InvalidOperationException)
                 {
                     return;
+                }
+                catch
+                {
+                    // Соединение сброшено до accept (в Windows — SocketException): ждём следующее
+                    continue;
                 }
                 _ = Task.Run(() => RelayConnectionAsync(client, ct), ct);
             }
@@ -602,10 +615,15 @@ namespace ZalveVik.Core
 
         private int CloseAllSockets()
         {
-            int closed = FlushPools();
+            return FlushPools() + CloseLiveSockets(_ => true);
+        }
+
+        private int CloseLiveSockets(Func<RelayedConnection, bool> match)
+        {
+            int closed = 0;
             foreach (var pair in _live.ToArray())
             {
-                if (_live.TryRemove(pair.Key, out var conn))
+                if (match(pair.Value) && _live.TryRemove(pair.Key, out var conn))
                 {
                     CloseQuietly(conn.Client, reset: true);
                     CloseQuietly(conn.Upstream, reset: true);

@@ -92,7 +92,8 @@ public class BridgeTests
 
         await bridge.StartAsync("127.0.0.1", "", echo.Port);
         Assert.Equal((0L, 0L), (bridge.TotalTxBytes, bridge.TotalRxBytes));
-        Assert.Equal(new[] { "127.0.0.1" }, announced);
+        // Each session announces its relay IPs again: the disconnect deleted their host routes
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.1" }, announced);
         Assert.Equal(new[] { "127.0.0.1" }, bridge.GetCachedHostIps("127.0.0.1"));
     }
 
@@ -136,6 +137,12 @@ public class BridgeTests
         Assert.Equal($"127.0.0.2:{primary.Port}", bridge.ActiveRelayEndpoint);
         using (await RoundTripAsync(bridge.ListenPort, 10)) { }
         Assert.Equal((1, 1), (primary.DataConnections, backup.DataConnections));
+
+        // Disconnect and connect again: the new session begins on the primary
+        bridge.Stop();
+        await bridge.StartAsync("127.0.0.1", "127.0.0.2", primary.Port);
+        using (await RoundTripAsync(bridge.ListenPort, 10)) { }
+        Assert.Equal((2, 1), (primary.DataConnections, backup.DataConnections));
     }
 
     [Fact]

@@ -148,14 +148,16 @@ public class CoreTests
         var logs = new System.Collections.Concurrent.ConcurrentQueue<string>();
         xray.OnProcessLog += logs.Enqueue;
 
-        // The v2ray stand-in refuses process rules, so excluding an app makes it exit at once
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => xray.StartAsync(LocalProfile(), 1, StreamConcurrencyMode.Turbo,
-            false, false, false, false, [], [@"C:\Apps\max.exe"], []));
+        // The link's VLESS encryption goes into the config; the v2ray stand-in knows only "none" and exits at once
+        var profile = LocalProfile();
+        profile.Encryption = "mlkem768x25519plus.native.0rtt.dGVzdA";
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => xray.StartAsync(profile, 1, StreamConcurrencyMode.Turbo,
+            false, false, false, false, [], [], []));
 
-        Assert.Contains("no effective fields", ex.Message);
-        Assert.Contains("\"process\":[\"max.exe\"]", ReadConfig()["routing"]!.ToJsonString());
+        Assert.Contains("encryption", ex.Message);
+        Assert.Equal(profile.Encryption, (string)ReadConfig()["outbounds"]![0]!["settings"]!["vnext"]![0]!["users"]![0]!["encryption"]!);
         Assert.False(xray.IsRunning);
-        Assert.Contains(logs, l => l.StartsWith("[Xray] ") && l.Contains("no effective fields"));
+        Assert.Contains(logs, l => l.StartsWith("[Xray] ") && l.Contains("encryption"));
     }
 
     [Fact]
