@@ -60,10 +60,10 @@ public sealed class VlessProfile
     public string CountryTag => VlessUriParser.CountryPatterns
         .FirstOrDefault(c => VlessUriParser.MatchesCountryPattern(Name, c))?.Code ?? string.Empty;
 
-    /// <summary>"host:port • transport • security".</summary>
+    /// <summary>"host:port • transport • security"; an IPv6 host in brackets.</summary>
     [JsonIgnore]
     public string DisplaySubtitle =>
-        $"{Address}:{Port} • {(string.IsNullOrWhiteSpace(Transport) ? "tcp" : Transport)} • {(string.IsNullOrWhiteSpace(Security) ? "none" : Security)}";
+        $"{(Address?.Contains(':') == true ? "[" + Address + "]" : Address)}:{Port} • {(string.IsNullOrWhiteSpace(Transport) ? "tcp" : Transport)} • {(string.IsNullOrWhiteSpace(Security) ? "none" : Security)}";
 
     [JsonIgnore]
     public string PingBadgeText => PingMs > 0 ? $"{PingMs} мс" : PingMs == 0 ? "—" : "офлайн";

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -15,6 +16,7 @@ namespace ZalveVik.Core;
 public static class VlessUriParser
 {
     private static readonly Regex VlessLinkRegex = new(@"vless://[^\s""'<>]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly ConcurrentDictionary<CountryPattern, Regex> CountryWordRegexes = new();
 
     /// <summary>
     /// Страны быстрых фильтров (чипы NL DE FI US GB TR KZ).
@@ -182,7 +184,7 @@ public static class VlessUriParser
             try
             {
                 var profile = Parse(m.Value, name);
-                profile.Group = group?.Trim() ?? string.Empty;
+                profile.Group = string.IsNullOrWhiteSpace(group) ? "Мои серверы" : group.Trim();
                 profile.SubscriptionUrl = subscriptionUrl ?? string.Empty;
                 result.Add(profile);
             }
@@ -309,26 +311,28 @@ public static class VlessUriParser
             || c.TokenCodes.Any(t => t.Equals(q, StringComparison.OrdinalIgnoreCase))
             || c.Keywords.Any(k => k.Equals(q, StringComparison.OrdinalIgnoreCase)));
         if (country != null)
-            return MatchesCountryPattern(profile.Name, country) || MatchesCountryPattern(profile.Address, country);
+            return MatchesCountryPattern(profile.Name, country) || MatchesCountryPattern(profile.Address?.ToUpperInvariant(), country);
 
         return (profile.Name ?? string.Empty).Contains(q, StringComparison.OrdinalIgnoreCase)
                || (profile.Address ?? string.Empty).Contains(q, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
-    /// Текст относится к стране: флаг, подпись или ключевое слово внутри, либо код как отдельный токен.
+    /// Текст относится к стране: флаг, подпись или ключевое слово целым словом, либо код заглавными
+    /// как отдельный токен, но не после числа («100 GB», «1000GB» — объём, а не страна).
     /// </summary>
     internal static bool MatchesCountryPattern(string? text, CountryPattern country)
     {
         string t = text ?? string.Empty;
         if (t.Length == 0)
             return false;
-        if (t.Contains(country.FlagEmoji, StringComparison.Ordinal)
-            || t.Contains(country.LabelRu, StringComparison.OrdinalIgnoreCase)
-            || country.Keywords.Any(k => t.Contains(k, StringComparison.OrdinalIgnoreCase)))
+        if (t.Contains(country.FlagEmoji, StringComparison.Ordinal))
             return true;
 
-        var tokens = Regex.Split(t, @"[^\p{L}\p{Nd}]+|(?<=\p{L})(?=\p{Nd})|(?<=\p{Nd})(?=\p{L})");
-        return tokens.Any(tok => country.TokenCodes.Any(code => code.Equals(tok, StringComparison.OrdinalIgnoreCase)));
+        var regex = CountryWordRegexes.GetOrAdd(country, c => new Regex(
+            $@"(?<!\p{{L}})(?:{string.Join("|", c.Keywords.Prepend(c.LabelRu).Select(Regex.Escape))})(?!\p{{L}})"
+            + $@"|(?-i:(?<!\p{{L}})(?<!\p{{Nd}}\s*)(?:{string.Join("|", c.TokenCodes.Select(Regex.Escape))})(?!\p{{L}}))",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled));
+        return regex.IsMatch(t);
     }
 }

@@ -2,6 +2,9 @@
 // A small HttpListener server, state in memory:
 //   GET  {base}/status       — {"ok":true}
 //   POST {base}/auth/google  — email, name, googleSub, device → ok, token, user, the user's profiles
+//   GET  {base}/auth/google/start?redirect_uri=… — the browser sign-in page: a form asking for the
+//                              e-mail; its POST signs in as /auth/google does and redirects the browser to
+//                              redirect_uri with token, email and name
 //   POST {base}/sync         — Bearer token; stores the sent profiles (merged by id, the newer updatedAt
 //                              wins) and settings → ok, user, merged profiles; unknown token → 401
 using System;
@@ -12,6 +15,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using System.Web;
 
 namespace CloudGateway;
 
@@ -57,6 +61,11 @@ public sealed class GatewayServer : IDisposable
         string path = ctx.Request.Url!.AbsolutePath.TrimEnd('/');
         string route = path.StartsWith(_basePath, StringComparison.Ordinal) ? path[_basePath.Length..] : path;
         string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+        if (route == "/auth/google/start")
+        {
+            BrowserSignIn(ctx, body);
+            return;
+        }
 
         (int Status, JsonObject Json) answer = (ctx.Request.HttpMethod, route) switch
         {
@@ -71,6 +80,32 @@ public sealed class GatewayServer : IDisposable
         ctx.Response.ContentType = "application/json; charset=utf-8";
         ctx.Response.ContentLength64 = bytes.Length;
         ctx.Response.OutputStream.Write(bytes);
+        ctx.Response.Close();
+    }
+
+    private void BrowserSignIn(HttpListenerContext ctx, string body)
+    {
+        string redirectUri = ctx.Request.QueryString["redirect_uri"] ?? string.Empty;
+        string email = HttpUtility.ParseQueryString(body)["email"]?.Trim() ?? string.Empty;
+        if (ctx.Request.HttpMethod == "POST" && Uri.TryCreate(redirectUri, UriKind.Absolute, out _))
+        {
+            var (status, reply) = SignIn(new JsonObject { ["email"] = email, ["device"] = ctx.Request.QueryString["device"] });
+            if (status == 200)
+            {
+                ctx.Response.Redirect($"{redirectUri}?token={Uri.EscapeDataString((string)reply["token"]!)}" +
+                    $"&email={Uri.EscapeDataString(email)}&name={Uri.EscapeDataString((string)reply["user"]!["displayName"]!)}");
+                ctx.Response.Close();
+                return;
+            }
+        }
+
+        // The form posts back to this URL, query included
+        byte[] page = Encoding.UTF8.GetBytes("<html><head><meta charset='utf-8'><title>Sign in</title></head><body>" +
+            "<h3>Cloud gateway stand-in: sign in</h3><form method='post'>" +
+            "<input name='email' type='email' placeholder='e-mail' required autofocus> <button>Sign in</button></form></body></html>");
+        ctx.Response.ContentType = "text/html; charset=utf-8";
+        ctx.Response.ContentLength64 = page.Length;
+        ctx.Response.OutputStream.Write(page);
         ctx.Response.Close();
     }
 

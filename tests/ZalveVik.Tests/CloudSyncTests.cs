@@ -30,7 +30,7 @@ public class CloudSyncTests
         string text = LinkA + "\nне ключ vless://\n" + LinkB;
 
         var first = await cloud.ImportFromInputOrUrlAsync(text);
-        Assert.Equal((2, 2, "NL-1"), (first.AddedCount, first.TotalParsed, first.FirstProfile!.Name));
+        Assert.Equal((2, 2, "NL-1", "Мои серверы"), (first.AddedCount, first.TotalParsed, first.FirstProfile!.Name, first.GroupName));
         var again = await cloud.ImportFromInputOrUrlAsync(text);
         Assert.Equal((0, 2), (again.AddedCount, again.TotalParsed));
         Assert.Equal("Пустая строка импорта.", (await cloud.ImportFromInputOrUrlAsync("  ")).Message);

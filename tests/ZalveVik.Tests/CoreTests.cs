@@ -124,7 +124,7 @@ public class CoreTests
         profile.Security = "tls";
         profile.Sni = "cdn.example.org";
         await xray.StartAsync(profile, 1, StreamConcurrencyMode.Turbo, enableTun: true, enableSystemProxy: false, allowLan: true,
-            bypassRu: true, ["gosuslugi.ru", ".su"], [], ["127.0.0.1"]);
+            bypassRu: true, ["gosuslugi.ru", ".su"], [@"C:\Apps\max.exe"], ["127.0.0.1"]);
         xray.Stop();
 
         var config = ReadConfig();
@@ -138,6 +138,7 @@ public class CoreTests
         Assert.All(config["routing"]!["rules"]!.AsArray(), r => Assert.Equal("direct", (string)r!["outboundTag"]!));
         Assert.Contains(rules, r => r.Contains("\"ip\":[\"127.0.0.1\"]"));
         Assert.Contains(rules, r => r.Contains("\"domain:gosuslugi.ru\",\"domain:su\""));
+        Assert.Contains(rules, r => r.Contains("\"process\":[\"max.exe\"]"));
         Assert.Contains(rules, r => r.Contains("\"domain:ru\",\"domain:su\",\"domain:xn--p1ai\""));
     }
 

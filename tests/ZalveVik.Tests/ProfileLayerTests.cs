@@ -39,6 +39,7 @@ public class ProfileLayerTests
         Assert.Equal(2053, v6.Port);
         Assert.Equal("Финляндия #1", v6.Name);
         Assert.Contains("[2001:db8::10]:2053", VlessUriParser.ToUri(v6));
+        Assert.Equal("[2001:db8::10]:2053 • tcp • none", v6.DisplaySubtitle);
         Assert.Equal("Мой", VlessUriParser.Parse("vless://id-1@h.example:1#x", "Мой").Name);
 
         Assert.Throws<FormatException>(() => VlessUriParser.Parse("vmess://eyJhZGQiOiIxIn0="));
@@ -87,6 +88,13 @@ public class ProfileLayerTests
 
         Assert.Equal(("NL", "DE", "TR"), (nl.CountryTag, de.CountryTag, tr.CountryTag));
         Assert.Equal(string.Empty, VlessUriParser.Parse("vless://id@a.example:1#Server").CountryTag);
+
+        // Words that only hold a keyword, label or code, and sizes after a number, are no country
+        foreach (var name in new[] { "Россия высшая скорость", "KR Busan", "Servidor de Madrid", "Трафик: 15.2 GB / 100 GB" })
+            Assert.Equal(string.Empty, VlessUriParser.Parse("vless://id@a.example:1#" + Uri.EscapeDataString(name)).CountryTag);
+        var sized = VlessUriParser.Parse("vless://id@a.example:1#" + Uri.EscapeDataString("NL Amsterdam | 1000GB"));
+        Assert.Equal("NL", sized.CountryTag);
+        Assert.False(VlessUriParser.MatchesCountryFilter(sized, "GB"));
     }
 
     [Fact]
