@@ -455,7 +455,7 @@ namespace ZalveVik.Core
         }
 
         /// <summary>
-        /// Вход через Google: сначала браузерный OAuth с loopback-callback, иначе вход по e-mail
+        /// Вход через Google: без e-mail — браузерный OAuth с loopback-callback, с e-mail — вход
         /// на сервере, при его недоступности — локальная сессия.
         /// </summary>
         public async Task<bool> SignInWithGoogleAsync(string? manualEmail = null, CancellationToken ct = default)
@@ -464,9 +464,8 @@ namespace ZalveVik.Core
 
             if (string.IsNullOrWhiteSpace(email))
             {
-                bool browserResult = await TryBrowserGoogleSignInAsync(ct);
-                if (browserResult) return true;
-                email = Environment.UserName.ToLowerInvariant() + "@gmail.com";
+                // Без e-mail вход только через браузер: адрес не подставляется из имени пользователя ОС
+                return await TryBrowserGoogleSignInAsync(ct);
             }
 
             if (!email.Contains('@'))
@@ -535,9 +534,9 @@ namespace ZalveVik.Core
         /// Вход через Google в системном браузере.
         /// Поток OAuth:
         /// 1. Проверяется доступность шлюза (/status); при ошибке вход не начинается.
-        /// 2. В браузере открывается /auth/google/start с redirect_uri на loopback.
+        /// 2. В браузере открывается /auth/google/start с redirect_uri на loopback и случайным state.
         /// 3. После успешного Google-входа редирект на http://127.0.0.1:{port}/callback?... → этот метод
-        ///    парсит query-параметры и сохраняет сессию.
+        ///    парсит query-параметры и сохраняет сессию, если state совпал.
         /// </summary>
         private async Task<bool> TryBrowserGoogleSignInAsync(CancellationToken ct)
         {
@@ -550,8 +549,10 @@ namespace ZalveVik.Core
 
                 string callbackUrl = $"http://127.0.0.1:{port}/callback";
                 string redirectUri = Uri.EscapeDataString(callbackUrl);
+                // state возвращается шлюзом в callback: запрос без него не принимается
+                string state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                 string desktopUrl =
-                    $"{GatewayBaseUrl}/auth/google/start?redirect_uri={redirectUri}&device={Uri.EscapeDataString(Environment.MachineName)}";
+                    $"{GatewayBaseUrl}/auth/google/start?redirect_uri={redirectUri}&device={Uri.EscapeDataString(Environment.MachineName)}&state={state}";
 
                 using var probeReq = new HttpRequestMessage(HttpMethod.Get, GatewayBaseUrl + "/status");
                 using var probeResp = await _http.SendAsync(probeReq, ct);
@@ -600,7 +601,7 @@ namespace ZalveVik.Core
                     await stream.WriteAsync(headerBytes, cts.Token);
                     await stream.WriteAsync(bodyBytes, cts.Token);
 
-                    if (!string.IsNullOrWhiteSpace(token) || !string.IsNullOrWhiteSpace(email))
+                    if (query["state"] == state && (!string.IsNullOrWhiteSpace(token) || !string.IsNullOrWhiteSpace(email)))
                     {
                         State.Token = token ?? $"ilvpn_{Guid.NewGuid():N}";
                         State.User = new CloudUserDto

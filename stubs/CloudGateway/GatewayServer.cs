@@ -4,7 +4,7 @@
 //   POST {base}/auth/google  — email, name, googleSub, device → ok, token, user, the user's profiles
 //   GET  {base}/auth/google/start?redirect_uri=… — the browser sign-in page: a form asking for the
 //                              e-mail; its POST signs in as /auth/google does and redirects the browser to
-//                              redirect_uri with token, email and name
+//                              redirect_uri with token, email, name and the app's state
 //   POST {base}/sync         — Bearer token; stores the sent profiles (merged by id, the newer updatedAt
 //                              wins) and settings → ok, user, merged profiles; unknown token → 401
 using System;
@@ -93,7 +93,8 @@ public sealed class GatewayServer : IDisposable
             if (status == 200)
             {
                 ctx.Response.Redirect($"{redirectUri}?token={Uri.EscapeDataString((string)reply["token"]!)}" +
-                    $"&email={Uri.EscapeDataString(email)}&name={Uri.EscapeDataString((string)reply["user"]!["displayName"]!)}");
+                    $"&email={Uri.EscapeDataString(email)}&name={Uri.EscapeDataString((string)reply["user"]!["displayName"]!)}" +
+                    $"&state={Uri.EscapeDataString(ctx.Request.QueryString["state"] ?? string.Empty)}");
                 ctx.Response.Close();
                 return;
             }

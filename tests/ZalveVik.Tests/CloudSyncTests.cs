@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web;
 using CloudGateway;
 using Xunit;
 using ZalveVik.Core;
@@ -140,12 +143,50 @@ public class CloudSyncTests
     }
 
     [Fact]
+    public async Task BrowserSignInTakesOnlyTheCallbackCarryingItsState()
+    {
+        int port = LoopbackHttpServer.FreePort();
+        using var gateway = new GatewayServer($"http://127.0.0.1:{port}/api/v1/vpn/");
+        gateway.Start();
+        Environment.SetEnvironmentVariable("ZALVEVIK_GATEWAY_URL", $"http://127.0.0.1:{port}/api/v1/vpn");
+        // The system browser is a script that leaves the URL it is given for the test to open
+        string bin = Directory.CreateTempSubdirectory().FullName, opened = Path.Combine(bin, "url");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {opened}.tmp && mv {opened}.tmp {opened}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        async Task<string> OpenedUrl()
+        {
+            while (!File.Exists(opened)) await Task.Delay(50);
+            string url = File.ReadAllText(opened).Trim();
+            File.Delete(opened);
+            return url;
+        }
+        using var browser = new HttpClient();
+        var cloud = new CloudSyncClient(NewStatePath());
+
+        var forged = cloud.SignInWithGoogleAsync("");
+        string callback = HttpUtility.ParseQueryString(new Uri(await OpenedUrl()).Query)["redirect_uri"]!;
+        await browser.GetStringAsync(callback + "?token=gw_forged&email=someone@example.com");
+        Assert.False(await forged);
+        Assert.Null(cloud.State.User);
+
+        var signIn = cloud.SignInWithGoogleAsync("");
+        await browser.PostAsync(await OpenedUrl(), new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "browser@example.com" }));
+        Assert.True(await signIn);
+        Assert.Equal("browser@example.com", cloud.State.User!.Email);
+        Assert.StartsWith("gw_", cloud.State.Token);
+    }
+
+    [Fact]
     public async Task GatewayDownKeepsALocalSessionAndTheLocalProfiles()
     {
         Environment.SetEnvironmentVariable("ZALVEVIK_GATEWAY_URL", $"http://127.0.0.1:{LoopbackHttpServer.FreePort()}/api/v1/vpn");
         var cloud = new CloudSyncClient(NewStatePath());
         await cloud.ImportFromInputOrUrlAsync(LinkA);
 
+        // Without an e-mail only the browser sign-in is tried; with no gateway there is no session
+        Assert.False(await cloud.SignInWithGoogleAsync(""));
+        Assert.Null(cloud.State.User);
         Assert.True(await cloud.SignInWithGoogleAsync("offline@example.com"));
         Assert.StartsWith("ilvpn_local_", cloud.State.Token);
         Assert.Equal("offline@example.com", cloud.State.User!.Email);
