@@ -270,10 +270,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Returns true only when the elevated process was started, in which case this instance shuts
-    /// down. State is saved and services are stopped before the launch, so the new instance finds
-    /// system proxy and TUN free. If the UAC prompt is declined, Process.Start throws and the
-    /// method returns false. The services are already down at that point and are not restarted
-    /// here.
+    /// down. State is saved before the launch; services are stopped as soon as the launch
+    /// succeeds, before the new instance gets to connect, so it finds system proxy and TUN free.
+    /// If the UAC prompt is declined, Process.Start throws and the method returns false with the
+    /// services still running.
     /// </summary>
     private bool TryRelaunchAsAdministrator(bool autoConnect)
     {
@@ -289,7 +289,6 @@ public partial class MainWindow : Window
             }
 
             _cloud.SaveLocalState();
-            ShutdownAllServices();
 
             var psi = new ProcessStartInfo
             {
@@ -303,6 +302,7 @@ public partial class MainWindow : Window
             var process = Process.Start(psi);
             if (process != null)
             {
+                ShutdownAllServices();
                 System.Windows.Application.Current.Shutdown();
                 return true;
             }
@@ -605,17 +605,26 @@ public partial class MainWindow : Window
 
         var primaryIps = _bridge.GetCachedHostIps(profile.Address);
 
-        await _xray.StartAsync(
-            profile,
-            _bridge.ListenPort,
-            streamMode,
-            enableTun,
-            enableSystemProxy,
-            allowLan,
-            bypassRu,
-            _cloud.State.Settings.ExcludedDomains,
-            _cloud.State.Settings.ExcludedApps,
-            primaryIps);
+        try
+        {
+            await _xray.StartAsync(
+                profile,
+                _bridge.ListenPort,
+                streamMode,
+                enableTun,
+                enableSystemProxy,
+                allowLan,
+                bypassRu,
+                _cloud.State.Settings.ExcludedDomains,
+                _cloud.State.Settings.ExcludedApps,
+                primaryIps);
+        }
+        catch
+        {
+            // The core did not start, so the bridge it was to dial is closed again
+            _bridge.Stop();
+            throw;
+        }
 
         _bridge.IsTunRouteActive = _xray.IsTunActive;
         _activeConnectedProfileId = profile.Id;
@@ -866,11 +875,11 @@ public partial class MainWindow : Window
         var relaunchFlag = Path.Combine(appDataDir, "relaunch.signal");
         // Another process asks for a restart by creating relaunch.signal in LocalAppData\ZalveVik.
         // The file is deleted first so the new instance does not see it and loop. Services are
-        // shut down before the new process starts, so proxy and TUN are released in time.
+        // shut down as soon as the new process has started, before it gets to connect, so proxy
+        // and TUN are released in time. If it cannot be started, this instance keeps running.
         if (File.Exists(relaunchFlag))
         {
             try { File.Delete(relaunchFlag); } catch { }
-            ShutdownAllServices();
             
             try
             {
@@ -894,8 +903,13 @@ public partial class MainWindow : Window
                     psi.Verb = "runas";
                 }
                 Process.Start(psi);
+                ShutdownAllServices();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                AppendLogSafe($"[System] Перезапуск приложения не выполнен: {ex.Message}");
+                return;
+            }
             System.Windows.Application.Current.Shutdown();
             return;
         }

@@ -359,6 +359,9 @@ public sealed class SystemTrayManager : IDisposable
 
         _disposed = true;
 
+        // The window outlives the manager, so the message hook added in Initialize is removed
+        try { _hwndSource?.RemoveHook(WndProc); } catch { }
+
         try
         {
             // The icon is removed from the tray before its handle is destroyed, so the shell never

@@ -276,6 +276,10 @@ namespace ZalveVik.Core
                                     // while under a second is left.
                                     int waitSec = (int)((_nextHealAllowedTick64 - now) / 1000);
                                     _statusText = $"L7 таймаут — повторное лечение через {waitSec} с";
+                                    // Steps 1 and 2 hold their streak, so the step waits out the
+                                    // backoff instead of being skipped.
+                                    if (_consecutiveL7Failures < 8)
+                                        _consecutiveL7Failures--;
                                 }
                             }
                         }
