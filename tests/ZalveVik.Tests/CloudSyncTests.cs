@@ -25,6 +25,16 @@ public class CloudSyncTests
 
     private static string NewStatePath() => Path.Combine(Path.GetTempPath(), $"zalvevik-state-{Guid.NewGuid():N}.json");
 
+    /// <summary>Starts the gateway stand-in on a loopback port and points the client at it.</summary>
+    private static GatewayServer StartGateway()
+    {
+        int port = LoopbackHttpServer.FreePort();
+        var gateway = new GatewayServer($"http://127.0.0.1:{port}/api/v1/vpn/");
+        gateway.Start();
+        Environment.SetEnvironmentVariable("ZALVEVIK_GATEWAY_URL", $"http://127.0.0.1:{port}/api/v1/vpn");
+        return gateway;
+    }
+
     [Fact]
     public async Task ImportKeyAddsEachLinkOnceAndRejectsEmptyInput()
     {
@@ -118,10 +128,7 @@ public class CloudSyncTests
     [Fact]
     public async Task SignInSavesTheSessionAndSyncCarriesProfilesToASecondDevice()
     {
-        int port = LoopbackHttpServer.FreePort();
-        using var gateway = new GatewayServer($"http://127.0.0.1:{port}/api/v1/vpn/");
-        gateway.Start();
-        Environment.SetEnvironmentVariable("ZALVEVIK_GATEWAY_URL", $"http://127.0.0.1:{port}/api/v1/vpn");
+        using var gateway = StartGateway();
 
         string pathA = NewStatePath();
         var deviceA = new CloudSyncClient(pathA);
@@ -145,10 +152,7 @@ public class CloudSyncTests
     [Fact]
     public async Task BrowserSignInTakesOnlyTheCallbackCarryingItsState()
     {
-        int port = LoopbackHttpServer.FreePort();
-        using var gateway = new GatewayServer($"http://127.0.0.1:{port}/api/v1/vpn/");
-        gateway.Start();
-        Environment.SetEnvironmentVariable("ZALVEVIK_GATEWAY_URL", $"http://127.0.0.1:{port}/api/v1/vpn");
+        using var gateway = StartGateway();
         // The system browser is a script that leaves the URL it is given for the test to open
         string bin = Directory.CreateTempSubdirectory().FullName, opened = Path.Combine(bin, "url");
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {opened}.tmp && mv {opened}.tmp {opened}\n");
